@@ -279,9 +279,6 @@ public class ViewerForm : Form
         _screen.MouseEnter += (_, __) => _screen.Focus();
         _screen.Click += (_, __) => _screen.Focus();
         _screen.ContextMenuStrip = new ContextMenuStrip();
-        _screen.KeyDown += OnKeyDown;
-        _screen.KeyUp += OnKeyUp;
-        _screen.KeyPress += OnKeyPress;
         KeyDown += OnKeyDown;
         KeyUp += OnKeyUp;
         KeyPress += OnKeyPress;
