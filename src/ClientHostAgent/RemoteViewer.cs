@@ -79,7 +79,7 @@ public class ViewerForm : Form
         if (string.Equals(server, "wss://remote.example/remote-ws", StringComparison.OrdinalIgnoreCase)
             || string.Equals(server, "wss://remote.example:8080/remote-ws", StringComparison.OrdinalIgnoreCase))
         {
-            server = "ws://remote.example:8080/remote-ws";
+            server = "wss://remote.example:8080/remote-ws";
         }
 
         _recentPinsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RemoteViewer", "recent_pins.json");

@@ -19,6 +19,8 @@ public class ViewerJobTests : ViewerTest
         var pinBox = Find<ComboBox>(_ => true);
         Assert.Equal("123456", pinBox.Text);
         Assert.Equal(new object[] { "654321", "111222" }, pinBox.Items.Cast<object>());
+        using var secure = new ViewerForm(new[] { "--server", "wss://remote.example/remote-ws" });
+        Assert.Contains(Ui.All(secure).OfType<TextBox>(), b => b.Text.StartsWith("wss://remote.example"));
     }
 
     [Fact]
