@@ -355,7 +355,7 @@ public class ViewerForm : Form
                 await SendMessageAsync(registration);
                 SetStatus("Conectado");
                 SetControlEnabled(true);
-                AddRecentPin(_currentPin);
+                BeginInvoke(new Action(() => AddRecentPin(_currentPin)));
                 delay = TimeSpan.FromSeconds(1);
 
                 await ReceiveLoop(_ws, _cts.Token);

@@ -208,6 +208,7 @@ public abstract class ViewerTest : IDisposable
         Form?.Close();
         Form?.Dispose();
         Application.DoEvents();
+        Control.CheckForIllegalCrossThreadCalls = false;
         foreach (var owned in _owned) owned.Dispose();
     }
 }

@@ -67,9 +67,12 @@ public class ViewerJobTests : ViewerTest
         Assert.Equal("PIN requerido", Status.Text);
         Form.Dispose();
 
+        Control.CheckForIllegalCrossThreadCalls = true;
         Connect();
+        var pinBox = Find<ComboBox>(_ => true);
+        Assert.True(Ui.Until(() => pinBox.Items.Count > 0 && Equals(pinBox.Items[0], pinBox.Text)));
         var pins = JsonSerializer.Deserialize<List<string>>(File.ReadAllText(Path.Combine(DataDir, "recent_pins.json")))!;
-        Assert.Equal(Find<ComboBox>(_ => true).Text, pins[0]);
+        Assert.Equal(pinBox.Text, pins[0]);
     }
 
     [Fact]
