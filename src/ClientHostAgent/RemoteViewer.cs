@@ -684,8 +684,13 @@ public class ViewerForm : Form
     private void ScreenOnMouseUp(object? sender, MouseEventArgs e) => SendMouseInput("up", e);
     private void ScreenOnMouseClick(object? sender, MouseEventArgs e) => SendMouseInput("click", e);
 
+    // Lo que se escribe en las cajas del visor no es entrada para el host
+    private bool TextBoxFocused => _serverBox.ContainsFocus || _pinBox.ContainsFocus || _adminTokenBox.ContainsFocus
+        || _sendTextBox.ContainsFocus || _hostSearchBox.ContainsFocus;
+
     private void OnKeyDown(object? sender, KeyEventArgs e)
     {
+        if (TextBoxFocused) return;
         // Captura Ctrl+Alt+End como supr si se presiona en el visor
         if (_controlCheck.Checked && e.Control && e.Alt && e.KeyCode == Keys.End)
         {
@@ -708,6 +713,7 @@ public class ViewerForm : Form
 
     private void OnKeyUp(object? sender, KeyEventArgs e)
     {
+        if (TextBoxFocused) return;
         SendKeyInput("keyup", e);
         if (_controlCheck.Checked && e.Control && (e.KeyCode == Keys.C || e.KeyCode == Keys.X))
         {
@@ -725,6 +731,7 @@ public class ViewerForm : Form
     // Captura texto imprimible para evitar keycode incompatibles en RDP
     private void OnKeyPress(object? sender, KeyPressEventArgs e)
     {
+        if (TextBoxFocused) return;
         if (!_controlCheck.Checked) return;
         if (_ws == null || _ws.State != WebSocketState.Open) return;
         if (_suppressKeyPress)

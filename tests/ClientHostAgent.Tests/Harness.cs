@@ -203,6 +203,14 @@ public abstract class ViewerTest : IDisposable
         typeof(Control).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance)!
             .Invoke(Screen, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, y, 0) });
 
+    // Una tecla sobre el control con el foco, como la genera WinForms (pasa antes por la vista previa del formulario)
+    protected static void Key(Control focused, Keys key, char typed)
+    {
+        var process = typeof(Control).GetMethod("ProcessKeyMessage", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        foreach (var (msg, wParam) in new[] { (0x100, (int)key), (0x102, typed), (0x101, (int)key) })
+            process.Invoke(focused, new object[] { Message.Create(focused.Handle, msg, (IntPtr)wParam, IntPtr.Zero) });
+    }
+
     public void Dispose()
     {
         Form?.Close();

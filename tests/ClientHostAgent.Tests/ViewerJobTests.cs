@@ -144,6 +144,22 @@ public class ViewerJobTests : ViewerTest
     }
 
     [Fact]
+    public void SendsKeysButNotWhatIsTypedInTheViewerBoxes()
+    {
+        var host = Connect();
+        var box = HintBox("Enviar texto...");
+        box.Focus();
+        Assert.True(Ui.Until(() => box.Focused));
+        Key(box, Keys.A, 'a');
+        Screen.Focus();
+        Assert.True(Ui.Until(() => !box.Focused));
+        Key(Screen, Keys.B, 'b');
+        var sent = Enumerable.Range(0, 3).Select(_ => host.NextInput("keydown", "text", "keyup"))
+            .Select(m => FakeHost.Str(m, "action") + " " + (FakeHost.Str(m, "key") ?? FakeHost.Str(m, "text")));
+        Assert.Equal(new[] { "keydown B", "text b", "keyup B" }, sent);
+    }
+
+    [Fact]
     public void SendsCtrlAltDelAsSixKeys()
     {
         var host = Connect();
