@@ -691,6 +691,8 @@ public class ViewerForm : Form
     private void OnKeyDown(object? sender, KeyEventArgs e)
     {
         if (TextBoxFocused) return;
+        // Si la tecla anterior se envió como texto, su KeyPress ya se suprimió
+        _suppressKeyPress = false;
         // Captura Ctrl+Alt+End como supr si se presiona en el visor
         if (_controlCheck.Checked && e.Control && e.Alt && e.KeyCode == Keys.End)
         {
