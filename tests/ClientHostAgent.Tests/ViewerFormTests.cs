@@ -1,13 +1,13 @@
 using System.IO;
 using System.Text.Json;
 
-// Una prueba corta por trabajo del visor, contra el servidor sustituto; la prueba hace de host
-public class ViewerJobTests : ViewerTest
+// Pruebas del visor contra el servidor sustituto; la prueba hace de host
+public class ViewerFormTests : ViewerTest
 {
     private static readonly string DataDir = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RemoteViewer");
 
-    public ViewerJobTests(StubServer server) : base(server) { }
+    public ViewerFormTests(StubServer server) : base(server) { }
 
     [Fact]
     public void StartsWithServerPinAndRecentPins()
